@@ -32,6 +32,7 @@ internal static class Setup
                 return 0;
             }
             if (!Environment.Is64BitOperatingSystem) throw new Exception("This package requires 64-bit Windows 10 or Windows 11.");
+            if (string.Equals(Path.GetFileName(Application.ExecutablePath), "Uninstall.exe", StringComparison.OrdinalIgnoreCase)) { Uninstall(); return 0; }
             using (Form form = new Form())
             {
                 form.Text = "Install Desktop Notes";
@@ -114,7 +115,7 @@ internal static class Setup
     private static void Shortcut(string path, string exe, string arguments)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path));
-        Type shellType = Type.GetTypeFromProgID("WScript.Shell");
+        Type shellType = Type.GetType("Mono.Runtime") != null ? Type.GetType("WScript.Shell") : Type.GetTypeFromProgID("WScript.Shell");
         // WScript.Shell is late-bound through reflection. The finally block releases both COM
         // objects even when a property set or Save throws.
         object shell = Activator.CreateInstance(shellType);
@@ -132,8 +133,8 @@ internal static class Setup
         }
         finally
         {
-            if (link != null) Marshal.FinalReleaseComObject(link);
-            Marshal.FinalReleaseComObject(shell);
+            if (link != null && Marshal.IsComObject(link)) Marshal.FinalReleaseComObject(link);
+            if (Marshal.IsComObject(shell)) Marshal.FinalReleaseComObject(shell);
         }
     }
 
@@ -206,7 +207,7 @@ internal static class Setup
     {
         // BaseDirectory ends with a separator, so it is trimmed before comparing with Target; the
         // uninstaller only proceeds when it runs from the installed folder itself.
-        if (!string.Equals(Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory).TrimEnd('\\'), Target, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar), Target, StringComparison.OrdinalIgnoreCase))
             throw new Exception("Run the uninstaller from the installed Desktop Notes folder.");
         if (!File.Exists(Path.Combine(Target, ".desktopnotes-install"))) throw new Exception("Installation marker is missing. No files were removed.");
         if (MessageBox.Show("Uninstall Desktop Notes?\nYour saved notes will be kept.", Product, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
