@@ -11,6 +11,7 @@ using Xunit;
 // named by DISPLAY, each test with HOME in a new folder, and answers their windows with xdotool.
 public class SetupTests
 {
+    private static readonly string[] PayloadFiles = { "DesktopNotes.exe", "Uninstall.exe", "StickyNote.ico" };
     private static readonly string SetupExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Setup.exe");
     private readonly string home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "desktopnotes-test-" + Guid.NewGuid().ToString("N"))).FullName;
 
@@ -69,9 +70,14 @@ public class SetupTests
         Exited(setup, 0);
     }
 
+    private string ValuesFile(string key)
+    {
+        return Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", key, "values.xml");
+    }
+
     private Dictionary<string, string> Values(string key)
     {
-        string file = Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", key, "values.xml");
+        string file = ValuesFile(key);
         return !File.Exists(file) ? new Dictionary<string, string>()
             : XDocument.Load(file).Root.Elements("value").ToDictionary(v => (string)v.Attribute("name"), v => v.Value);
     }
@@ -87,7 +93,7 @@ public class SetupTests
     {
         string folder = Path.Combine(home, "verify");
         Exited(Start(SetupExe, "--verify-package", folder), 0);
-        foreach (string file in new[] { "DesktopNotes.exe", "Uninstall.exe", "StickyNote.ico", "verification-shortcut.lnk", "tray-preview.png" })
+        foreach (string file in PayloadFiles.Concat(new[] { "verification-shortcut.lnk", "tray-preview.png" }))
             Assert.True(File.Exists(Path.Combine(folder, file)), file);
         Assert.Equal("DesktopNotes-v1", File.ReadAllText(Path.Combine(folder, ".desktopnotes-install")));
         Assert.StartsWith("PASS", File.ReadAllText(Path.Combine(folder, "verification.txt")));
@@ -111,7 +117,7 @@ public class SetupTests
         Exited(setup, 0);
         string exe = Path.Combine(Target, "DesktopNotes.exe");
         using (Process pkill = Process.Start("pkill", "-f \"" + exe + "\"")) { pkill.WaitForExit(); Assert.Equal(0, pkill.ExitCode); }
-        foreach (string file in new[] { "DesktopNotes.exe", "Uninstall.exe", "StickyNote.ico" }) Assert.True(File.Exists(Path.Combine(Target, file)), file);
+        foreach (string file in PayloadFiles) Assert.True(File.Exists(Path.Combine(Target, file)), file);
         Assert.Equal("DesktopNotes-v1", File.ReadAllText(Path.Combine(Target, ".desktopnotes-install")));
         Assert.All(Shortcuts, shortcut => Assert.True(File.Exists(shortcut), shortcut));
         Assert.StartsWith(Path.Combine(Target, "Uninstall.exe"), File.ReadAllText(Shortcuts[2]));
@@ -129,8 +135,7 @@ public class SetupTests
     {
         Installed(false);
         Assert.False(Values("run").ContainsKey("DesktopNotes"));
-        File.WriteAllText(Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "run", "values.xml"),
-            "<values><value name=\"DesktopNotes\" type=\"string\">old</value></values>");
+        File.WriteAllText(ValuesFile("run"), "<values><value name=\"DesktopNotes\" type=\"string\">old</value></values>");
         Installed(false);
         Assert.Equal("\"" + Path.Combine(Target, "DesktopNotes.exe") + "\"", Values("run")["DesktopNotes"]);
     }
